@@ -403,11 +403,9 @@ namespace Caltenor
             Graphics g = e.Graphics;
             Rectangle kirli = e.ClipRectangle;
 
-            // The background is copied over the dirty rectangle without blending, which is fast
-            // and needs no prior clear.
-            g.CompositingMode = CompositingMode.SourceCopy;
+            // The background is opaque, so it is drawn over the dirty rectangle with no prior
+            // clear (SourceCopy here leaves Mono's double buffer blank on a full repaint).
             g.DrawImage(arka, kirli, kirli.X, kirli.Y, kirli.Width, kirli.Height, GraphicsUnit.Pixel);
-            g.CompositingMode = CompositingMode.SourceOver;
 
             Rectangle haberAlanı = new Rectangle(F(HaberX), F(HaberY), F(HaberG), F(HaberY2));
             if (haber != null && haberAlanı.IntersectsWith(kirli))
