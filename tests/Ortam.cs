@@ -82,7 +82,12 @@ namespace Caltenor.Tests
             }
         }
 
-        public void Dispose() { dinleyici.Close(); }
+        public void Dispose()
+        {
+            dinleyici.Close();
+            foreach (string k in new[] { Klasor, Kok })
+                try { Directory.Delete(k, true); } catch (IOException) { }
+        }
     }
 
     // AnaPencere kendi UI iş parçacığında, program gibi Application.Run ile
