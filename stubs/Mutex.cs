@@ -10,16 +10,18 @@ namespace Caltenor
     internal sealed class Mutex : IDisposable
     {
         readonly FileStream dosya;
+        readonly int fd;
 
         public Mutex(bool ilkSahip, string ad)
         {
             dosya = new FileStream(Path.Combine(Path.GetTempPath(), ad + ".kilit"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            fd = (int)dosya.SafeFileHandle.DangerousGetHandle();
         }
 
         public bool WaitOne(int ms)
         {
             var kronometre = System.Diagnostics.Stopwatch.StartNew();
-            while (flock((int)dosya.SafeFileHandle.DangerousGetHandle(), 2 | 4) != 0) // LOCK_EX | LOCK_NB
+            while (flock(fd, 2 | 4) != 0) // LOCK_EX | LOCK_NB
             {
                 if (kronometre.ElapsedMilliseconds >= ms) return false;
                 Thread.Sleep(50);
@@ -27,7 +29,7 @@ namespace Caltenor
             return true;
         }
 
-        public void ReleaseMutex() { flock((int)dosya.SafeFileHandle.DangerousGetHandle(), 8); } // LOCK_UN
+        public void ReleaseMutex() { flock(fd, 8); } // LOCK_UN
 
         public void Dispose() { dosya.Dispose(); }
 

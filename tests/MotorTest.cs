@@ -6,8 +6,6 @@ namespace Caltenor.Tests
 {
     public class MotorTest
     {
-        static readonly DateTime Tarih = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
-
         static string Yerel(Ortam o, string yol, string icerik, DateTime tarih)
         {
             string f = Path.Combine(o.Kok, yol);
@@ -28,8 +26,8 @@ namespace Caltenor.Tests
                 o.Sun("pack/v1/oyun.cfg", "sunucu ayari");
                 o.Sun("pack/v1/Caltenor.exe", "baska guncelleyici");
                 Directory.CreateDirectory(Path.Combine(o.Kok, "pack"));
-                Yerel(o, "pack/alt.txt", "eski", Tarih);
-                Yerel(o, "ayni.txt", "yerel!!", Tarih);      // boyut ve zaman tutuyor: yeniden inmez
+                Yerel(o, "pack/alt.txt", "eski", Ortam.Tarih);
+                Yerel(o, "ayni.txt", "yerel!!", Ortam.Tarih);      // boyut ve zaman tutuyor: yeniden inmez
                 Yerel(o, "oyun.cfg", "oyuncunun ayari", DateTime.UtcNow);
                 Yerel(o, "Caltenor.exe", "ben", DateTime.UtcNow);
 
@@ -40,7 +38,7 @@ namespace Caltenor.Tests
                 foreach (string ad in new[] { "yeni.txt", "pack/alt.txt", "Kılavuz_şğİ.txt" })
                 {
                     Assert.Equal(File.ReadAllText(Path.Combine(o.Klasor, "pack/v1", ad)), File.ReadAllText(Path.Combine(o.Kok, ad)));
-                    Assert.Equal(Tarih, File.GetLastWriteTimeUtc(Path.Combine(o.Kok, ad)));
+                    Assert.Equal(Ortam.Tarih, File.GetLastWriteTimeUtc(Path.Combine(o.Kok, ad)));
                 }
                 Assert.Equal("yerel!!", File.ReadAllText(Path.Combine(o.Kok, "ayni.txt")));
                 Assert.Equal("oyuncunun ayari", File.ReadAllText(Path.Combine(o.Kok, "oyun.cfg")));
@@ -60,14 +58,14 @@ namespace Caltenor.Tests
             {
                 o.Sun("pack/v1/a.txt", "asil icerik");
                 o.Sun("pack/v1/b.txt", "dogru dosya");
-                string a = Yerel(o, "a.txt", "bozuk icerk", Tarih);
-                string b = Yerel(o, "b.txt", "dogru dosya", Tarih.AddDays(3));
+                string a = Yerel(o, "a.txt", "bozuk icerk", Ortam.Tarih);
+                string b = Yerel(o, "b.txt", "dogru dosya", Ortam.Tarih.AddDays(3));
 
                 var m = o.Calistir(true);
 
                 Assert.Equal(Asama.Hazir, m.Durum);
                 Assert.Equal("asil icerik", File.ReadAllText(a));
-                Assert.Equal(Tarih, File.GetLastWriteTimeUtc(b));
+                Assert.Equal(Ortam.Tarih, File.GetLastWriteTimeUtc(b));
                 Assert.Equal(11, m.InenBayt);
             }
         }
@@ -80,7 +78,7 @@ namespace Caltenor.Tests
                 o.Sun("pack/v1/a.txt", "a");
                 File.Copy(Path.Combine(Ortam.Cikti, "oyun.exe"), Path.Combine(o.Klasor, "pack/Caltenor.exe"));
                 o.Config("new_patcher_crc32=\"" + Crc32.Dosya(Path.Combine(o.Klasor, "pack/Caltenor.exe")).ToString("X8") + "\"");
-                string exe = Yerel(o, "Caltenor.exe", "eski surum", Tarih);
+                string exe = Yerel(o, "Caltenor.exe", "eski surum", Ortam.Tarih);
                 string iz = Path.Combine(Environment.CurrentDirectory, "oyun_calisti.txt");
                 File.Delete(iz);
 
@@ -102,8 +100,8 @@ namespace Caltenor.Tests
                 o.Sun("pack/v1/a.txt", "a");
                 o.Sun("pack/Caltenor.exe", "bozuk indirme");
                 o.Config("new_patcher_crc32=\"0x12345678\"");
-                string exe = Yerel(o, "Caltenor.exe", "bu surum", Tarih);
-                Yerel(o, "Caltenor.exe.eski", "onceki", Tarih);
+                string exe = Yerel(o, "Caltenor.exe", "bu surum", Ortam.Tarih);
+                Yerel(o, "Caltenor.exe.eski", "onceki", Ortam.Tarih);
 
                 var m = o.Calistir(false);
 

@@ -14,6 +14,7 @@ namespace Caltenor.Tests
     sealed class Ortam : IDisposable
     {
         public static readonly string Cikti = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly DateTime Tarih = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
         public readonly string Klasor = YeniKlasor(), Kok = YeniKlasor();
         public readonly string Pack;
         readonly HttpListener dinleyici;
@@ -27,7 +28,7 @@ namespace Caltenor.Tests
             Config("");
         }
 
-        public static string YeniKlasor()
+        static string YeniKlasor()
         {
             string k = Path.Combine(Path.GetTempPath(), "caltenor_test_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(k);
@@ -48,14 +49,13 @@ namespace Caltenor.Tests
             Sun("pack/metin2torrent.config.xml", "<config run_path=\"bin/oyun.exe\" " + ek + "><foreground_patch crcpatch_url=\"" + Pack + "\" crcversion=\"v1\" /></config>");
         }
 
-        // sunucudaki dosya; tarih verilmezse 2020'den bir an
-        public string Sun(string yol, string icerik, DateTime? tarih = null)
+        // sunucudaki dosya, yazma zamanı Tarih
+        public void Sun(string yol, string icerik)
         {
             string f = Path.Combine(Klasor, yol);
             Directory.CreateDirectory(Path.GetDirectoryName(f));
             File.WriteAllText(f, icerik);
-            File.SetLastWriteTimeUtc(f, tarih ?? new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc));
-            return f;
+            File.SetLastWriteTimeUtc(f, Tarih);
         }
 
         public void OyunSun(string ad)
@@ -64,20 +64,22 @@ namespace Caltenor.Tests
             File.Copy(Path.Combine(Cikti, "oyun.exe"), Path.Combine(Klasor, "pack/v1", ad));
         }
 
-        public Motor Calistir(bool tam, Motor m = null)
+        public Motor YeniMotor() { return new Motor(Kok, Path.Combine(Kok, "Caltenor.exe"), false); }
+
+        public Motor Calistir(bool tam)
         {
-            m = m ?? new Motor(Kok, Path.Combine(Kok, "Caltenor.exe"), false);
+            var m = YeniMotor();
             m.Baslat(tam);
             Bekle(() => m.Durum == Asama.Hazir || m.Durum == Asama.Hata || m.Durum == Asama.Bakim || m.Durum == Asama.YenidenBasliyor);
             return m;
         }
 
-        public static void Bekle(Func<bool> kosul, int ms = 20000)
+        public static void Bekle(Func<bool> kosul)
         {
             var sure = System.Diagnostics.Stopwatch.StartNew();
             while (!kosul())
             {
-                Assert.True(sure.ElapsedMilliseconds < ms, "beklenen durum gelmedi");
+                Assert.True(sure.ElapsedMilliseconds < 20000, "beklenen durum gelmedi");
                 Thread.Sleep(50);
             }
         }
@@ -98,7 +100,7 @@ namespace Caltenor.Tests
 
         public Pencere(Ortam o)
         {
-            Motor = new Motor(o.Kok, Path.Combine(o.Kok, "Caltenor.exe"), false);
+            Motor = o.YeniMotor();
             Form f = null;
             var acildi = new ManualResetEvent(false);
             var t = new Thread(() =>

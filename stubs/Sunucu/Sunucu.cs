@@ -41,12 +41,11 @@ namespace Caltenor.Sunucu
             try
             {
                 string yol = Path.Combine(klasor, Uri.UnescapeDataString(c.Request.Url.AbsolutePath).TrimStart('/'));
+                string dizin = Path.GetDirectoryName(yol), kaynak = yol.EndsWith(".lz") ? yol.Substring(0, yol.Length - 3) : null;
                 byte[] veri = null;
                 if (File.Exists(yol)) veri = File.ReadAllBytes(yol);
-                else if (Path.GetFileName(yol) == "crclist" && Directory.Exists(Path.GetDirectoryName(yol)))
-                    veri = Encoding.UTF8.GetBytes(Liste(Path.GetDirectoryName(yol)));
-                else if (yol.EndsWith(".lz") && File.Exists(yol.Substring(0, yol.Length - 3)))
-                    veri = File.ReadAllBytes(yol.Substring(0, yol.Length - 3));
+                else if (Path.GetFileName(yol) == "crclist" && Directory.Exists(dizin)) veri = Encoding.UTF8.GetBytes(Liste(dizin));
+                else if (kaynak != null && File.Exists(kaynak)) veri = File.ReadAllBytes(kaynak);
                 if (veri == null) c.Response.StatusCode = 404;
                 else c.Response.OutputStream.Write(veri, 0, veri.Length);
             }
