@@ -33,7 +33,7 @@ namespace Caltenor
                     else if (anahtar == "pack") Pack = deger.TrimEnd('/') + "/";
                     else if (anahtar == "site") Site = deger;
                     else if (anahtar == "discord") Discord = deger;
-                    else if (anahtar == "koru") Koru.UnionWith(deger.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+                    else if (anahtar == "koru") Koru.UnionWith(Array.ConvertAll(deger.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), k => k.Trim()));
                 }
             }
         }
