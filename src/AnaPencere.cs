@@ -17,8 +17,8 @@ namespace Caltenor
     sealed class AnaPencere : Form
     {
         const int Gen = 839, Yuk = 571;
-        const int HaberX = 440, HaberY = 168, HaberG = HaberisGenisligi, HaberY2 = 232;
-        const int HaberisGenisligi = 385;
+        const int HaberX = 440, HaberY = 168, HaberG = HaberGenisligi, HaberYuk = 232;
+        const int HaberGenisligi = 385;
         const int BarX = 178, BarG = 640;
 
         static readonly Color CAcik = Color.FromArgb(0xDB, 0xE6, 0xF5);
@@ -228,7 +228,7 @@ namespace Caltenor
         void HaberCiz(string metin)
         {
             // 28 pixels are kept free on the right so the text does not run under the scroll bar.
-            const int genislik = HaberisGenisligi - 28;      // kaydirma cubugu icin pay
+            const int genislik = HaberGenisligi - 28;      // kaydirma cubugu icin pay
             using (Font bas = new Font("Segoe UI", 17, FontStyle.Bold, GraphicsUnit.Pixel))
             using (Font alt = new Font("Segoe UI", 13, FontStyle.Bold, GraphicsUnit.Pixel))
             using (Font govde = new Font("Segoe UI", 11, FontStyle.Regular, GraphicsUnit.Pixel))
@@ -281,7 +281,7 @@ namespace Caltenor
             // The news text is handed over from the background thread through the volatile field
             // and drawn here on the UI thread, because the bitmap and scroll state are touched
             // only by this thread.
-            if (haberMetni != null) { HaberCiz(haberMetni); haberMetni = null; this.Invalidate(Fiziksel(new Rectangle(HaberX, HaberY, HaberG, HaberY2))); }
+            if (haberMetni != null) { HaberCiz(haberMetni); haberMetni = null; this.Invalidate(Fiziksel(new Rectangle(HaberX, HaberY, HaberG, HaberYuk))); }
 
             string[] yazi = YaziHazirla();
             bool degisen = false;
@@ -407,7 +407,7 @@ namespace Caltenor
             // clear (SourceCopy here leaves Mono's double buffer blank on a full repaint).
             g.DrawImage(arka, kirli, kirli.X, kirli.Y, kirli.Width, kirli.Height, GraphicsUnit.Pixel);
 
-            Rectangle haberAlanı = new Rectangle(F(HaberX), F(HaberY), F(HaberG), F(HaberY2));
+            Rectangle haberAlanı = new Rectangle(F(HaberX), F(HaberY), F(HaberG), F(HaberYuk));
             if (haber != null && haberAlanı.IntersectsWith(kirli))
             {
                 g.DrawImage(haber, haberAlanı, new Rectangle(0, haberKayma, haberAlanı.Width, haberAlanı.Height), GraphicsUnit.Pixel);
@@ -553,9 +553,9 @@ namespace Caltenor
             if (haber == null) return;
             // The scroll offset stays between 0 and the content height minus the visible height;
             // each wheel notch moves 40 scaled pixels.
-            int sinir = Math.Max(0, haber.Height - F(HaberY2));
+            int sinir = Math.Max(0, haber.Height - F(HaberYuk));
             haberKayma = Math.Max(0, Math.Min(sinir, haberKayma - Math.Sign(e.Delta) * F(40)));
-            this.Invalidate(Fiziksel(new Rectangle(HaberX, HaberY, HaberG, HaberY2)));
+            this.Invalidate(Fiziksel(new Rectangle(HaberX, HaberY, HaberG, HaberYuk)));
         }
 
         void Baslat()

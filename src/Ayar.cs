@@ -26,9 +26,9 @@ namespace Caltenor
                 {
                     // Lines without "=" are skipped; only the first "=" splits, so values may
                     // contain "=".
-                    int eQ = satir.IndexOf('=');
-                    if (eQ < 0) continue;
-                    string anahtar = satir.Substring(0, eQ).Trim(), deger = satir.Substring(eQ + 1).Trim();
+                    int esittir = satir.IndexOf('=');
+                    if (esittir < 0) continue;
+                    string anahtar = satir.Substring(0, esittir).Trim(), deger = satir.Substring(esittir + 1).Trim();
                     if (anahtar == "ad") Ad = deger;
                     else if (anahtar == "pack") Pack = deger.TrimEnd('/') + "/";
                     else if (anahtar == "site") Site = deger;

@@ -219,8 +219,8 @@ namespace Caltenor
             {
                 belge.LoadXml(xml);
                 var kok = belge.DocumentElement;
-                var arkaPlan = (XmlElement)kok.GetElementsByTagName("foreground_patch")[0];
-                y.ListeTaban = arkaPlan.GetAttribute("crcpatch_url") + arkaPlan.GetAttribute("crcversion") + "/";
+                var onPlan = (XmlElement)kok.GetElementsByTagName("foreground_patch")[0];
+                y.ListeTaban = onPlan.GetAttribute("crcpatch_url") + onPlan.GetAttribute("crcversion") + "/";
                 // Dosyanın yolu başka klasörden gelebilir (run_path). Kökte onu bul.
                 y.OyunDosyasi = Path.GetFileName(kok.GetAttribute("run_path"));
                 y.Bakim = kok.GetAttribute("maintenance") == "1";
@@ -331,9 +331,9 @@ namespace Caltenor
                     Boyut = long.Parse(p[1], CultureInfo.InvariantCulture),
                     Crc = uint.Parse(p[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture),
                 };
-                long zift = ((long)uint.Parse(p[2], CultureInfo.InvariantCulture) << 32)
+                long dosyaZamani = ((long)uint.Parse(p[2], CultureInfo.InvariantCulture) << 32)
                           | uint.Parse(p[3], CultureInfo.InvariantCulture);
-                g.Tarih = DateTime.FromFileTimeUtc(zift);
+                g.Tarih = DateTime.FromFileTimeUtc(dosyaZamani);
                 liste.Add(g);
             }
             if (liste.Count == 0) throw new OyuncuHatasi("Güncelleme listesi boş, biraz sonra tekrar dene.");
@@ -475,7 +475,7 @@ namespace Caltenor
             for (int deneme = 1; ; deneme++) // hatadan sonra baştan
             {
                 IptalMi();
-                long buMu = 0;
+                long inen = 0;
                 Interlocked.Exchange(ref yuva.Inen, 0L);
                 try
                 {
@@ -488,16 +488,16 @@ namespace Caltenor
                         while ((n = ag.Read(tampon, 0, tampon.Length)) > 0)
                         {
                             IptalMi();
-                            if (buMu + n > g.Boyut) throw new VeriHatasi("beklenenden uzun");
+                            if (inen + n > g.Boyut) throw new VeriHatasi("beklenenden uzun");
                             crc = Crc32.Guncelle(crc, tampon, n);
                             dosya.Write(tampon, 0, n);
-                            buMu += n;
+                            inen += n;
                             Interlocked.Add(ref inenBayt, n);
                             Interlocked.Add(ref bitenBayt, n);
                             Interlocked.Add(ref yuva.Inen, n);
                         }
                     }
-                    if (buMu != g.Boyut) throw new VeriHatasi("eksik indi: " + buMu + "/" + g.Boyut);
+                    if (inen != g.Boyut) throw new VeriHatasi("eksik indi: " + inen + "/" + g.Boyut);
                     if (~crc != g.Crc) throw new VeriHatasi("crc tutmuyor");
                     File.SetLastWriteTimeUtc(gecici, g.Tarih);
                     Yerlestir(gecici, yol, g.Ad);
@@ -509,8 +509,8 @@ namespace Caltenor
                 {
                     if (e is Iptal || durEvent.WaitOne(0))
                         throw new Iptal();
-                    Interlocked.Add(ref inenBayt, -buMu);
-                    Interlocked.Add(ref bitenBayt, -buMu);
+                    Interlocked.Add(ref inenBayt, -inen);
+                    Interlocked.Add(ref bitenBayt, -inen);
                     if (e is OyuncuHatasi) throw; // Yerlestir'den gelen: zaten seçkin mesaj
                     Gunluk.Yaz("indirilemedi " + g.Ad + " deneme " + deneme + ": " + e.Message);
                     if (e is UnauthorizedAccessException)
