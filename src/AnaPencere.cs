@@ -263,7 +263,7 @@ namespace Caltenor
                     if (f == alt) { g.DrawLine(ince, 14, dy, 14 + genislik, dy); dy += 4; }
                 }
                 // tuvalin yalnizca dolu kismini al
-                int icerik = F(Math.Max(dy + 8, 232));
+                int icerik = F(Math.Max(dy + 8, HaberYuk));
                 Bitmap kirpik = tuval.Clone(new Rectangle(0, 0, tuval.Width, icerik), PixelFormat.Format32bppPArgb);
                 if (haber != null) haber.Dispose();
                 haber = kirpik;

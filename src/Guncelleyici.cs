@@ -59,7 +59,7 @@ namespace Caltenor
         readonly string exe;
         readonly bool guncellendi;
         readonly ManualResetEvent durEvent = new ManualResetEvent(false);
-        readonly HttpWebRequest[] aktif = new HttpWebRequest[5]; // index: bakıcı no (0-3) ya da motor (4)
+        readonly HttpWebRequest[] aktif = new HttpWebRequest[EsZamanli + 1]; // index: bakıcı no (0-3) ya da motor (4)
         Thread is_;
         bool tamKontrol;
 
@@ -181,7 +181,7 @@ namespace Caltenor
         HttpWebRequest Istek(string url, int yuva)
         {
             var r = (HttpWebRequest)WebRequest.Create(url);
-            r.UserAgent = Ayar.Ad + "Guncelleyici/2.0.0";
+            r.UserAgent = Ayar.Ad + "Guncelleyici/" + Ayar.Surum;
             r.Timeout = BakimBekleme;
             r.ReadWriteTimeout = BakimBekleme;
             r.KeepAlive = true;
@@ -200,7 +200,7 @@ namespace Caltenor
                 IptalMi();
                 try
                 {
-                    using (var yanit = (HttpWebResponse)Istek(url, 4).GetResponse())
+                    using (var yanit = (HttpWebResponse)Istek(url, EsZamanli).GetResponse())
                     using (var okuyucu = new StreamReader(yanit.GetResponseStream(), Encoding.UTF8))
                         return okuyucu.ReadToEnd();
                 }
@@ -265,7 +265,7 @@ namespace Caltenor
             string eski = exe + ".eski";
             try
             {
-                using (var yanit = (HttpWebResponse)Istek(Ayar.Pack + "Caltenor.exe", 4).GetResponse())
+                using (var yanit = (HttpWebResponse)Istek(Ayar.Pack + "Caltenor.exe", EsZamanli).GetResponse())
                 using (var ag = yanit.GetResponseStream())
                 using (var dosya = new FileStream(yeni, FileMode.Create, FileAccess.Write))
                     ag.CopyTo(dosya, TamponBoyut);

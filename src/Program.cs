@@ -150,7 +150,7 @@ namespace Caltenor
                 try
                 {
                     Gunluk.Ac(Path.Combine(kok, "Caltenor_guncelleme.log"));
-                    Gunluk.Yaz("baslangic surum 2.0.0 klasor " + kok);
+                    Gunluk.Yaz("baslangic surum " + Ayar.Surum + " klasor " + kok);
                     Application.Run(new AnaPencere(new Motor(kok, exe, guncellendi), kok));
                 }
                 finally { Gunluk.Kapat(); mutex.ReleaseMutex(); }
