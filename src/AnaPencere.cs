@@ -109,7 +109,7 @@ namespace Caltenor
                 CreateParams cp = base.CreateParams;
                 // These bits add the minimize box and the system menu to the borderless style, so
                 // the taskbar can minimize the window.
-                cp.Style |= unchecked((int)0x000A0000);    // minimize + sistem menusu. Boyutlandirma yok
+                cp.Style |= 0x000A0000;                    // minimize + sistem menusu. Boyutlandirma yok
                 cp.ClassStyle |= 0x00020000;               // sinif golgesi: bordersiz pencereye standart golge
                 return cp;
             }
@@ -324,7 +324,7 @@ namespace Caltenor
         string[] YaziHazirla()
         {
             // indirirken anlik hiz ve kalan tahmini: son ~0,5 sn'deki alinan veriden
-            TimeSpan gecen = kronometre.Elapsed; double su = gecen.TotalSeconds;
+            double su = kronometre.Elapsed.TotalSeconds;
             long inen = motor.InenBayt;
             if (su - sonZaman >= 0.5)
             {

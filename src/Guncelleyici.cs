@@ -200,7 +200,7 @@ namespace Caltenor
                 IptalMi();
                 try
                 {
-                    using (var yanit = (HttpWebResponse)Istek(url, EsZamanli).GetResponse())
+                    using (var yanit = Istek(url, EsZamanli).GetResponse())
                     using (var okuyucu = new StreamReader(yanit.GetResponseStream(), Encoding.UTF8))
                         return okuyucu.ReadToEnd();
                 }
@@ -265,7 +265,7 @@ namespace Caltenor
             string eski = exe + ".eski";
             try
             {
-                using (var yanit = (HttpWebResponse)Istek(Ayar.Pack + "Caltenor.exe", EsZamanli).GetResponse())
+                using (var yanit = Istek(Ayar.Pack + "Caltenor.exe", EsZamanli).GetResponse())
                 using (var ag = yanit.GetResponseStream())
                 using (var dosya = new FileStream(yeni, FileMode.Create, FileAccess.Write))
                     ag.CopyTo(dosya, TamponBoyut);
@@ -480,7 +480,7 @@ namespace Caltenor
                 try
                 {
                     uint crc = 0xFFFFFFFF;
-                    using (var yanit = (HttpWebResponse)Istek(adres, yuvaNo).GetResponse())
+                    using (var yanit = Istek(adres, yuvaNo).GetResponse())
                     using (var ag = yanit.GetResponseStream())
                     using (var dosya = new FileStream(gecici, FileMode.Create, FileAccess.Write, FileShare.None, 1, FileOptions.SequentialScan))
                     {

@@ -36,15 +36,14 @@ namespace Caltenor
                 if (yabanci == 0)
                     return false; // Tek başına buyur
 
-                string hedef = VarsayilanKlasor;
-                if (string.Equals(Path.GetFullPath(kok).TrimEnd('\\'), hedef,
+                if (string.Equals(Path.GetFullPath(kok).TrimEnd('\\'), VarsayilanKlasor,
                                   StringComparison.OrdinalIgnoreCase))
                     return false; // Zaten C:\Caltenor
 
-                var mesaj = "Oyun şu klasöre kurulacak:\n\n" + hedef +
+                var mesaj = "Oyun şu klasöre kurulacak:\n\n" + VarsayilanKlasor +
                             "\n\nMasaüstüne \"" + Ayar.Ad + "\" kısayolu da konacak. Oyunu " +
                             "bundan sonra o kısayoldan açarsın.\n\n" +
-                            "Evet: " + hedef + " klasörüne kur (önerilen)\n" +
+                            "Evet: " + VarsayilanKlasor + " klasörüne kur (önerilen)\n" +
                             "Hayır: şu anki klasöre kur (" + kok + ")";
                 var cevap = MessageBox.Show(mesaj, Ayar.Ad + " Kurulum",
                     MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question,
@@ -57,9 +56,9 @@ namespace Caltenor
                 // Hedef klasör kilitli/izinsizse kullanıcı klasörüne dön
                 try
                 {
-                    Directory.CreateDirectory(hedef);
-                    hedefKlasor = hedef;
-                    hedefExe = Path.Combine(hedef, "Caltenor.exe");
+                    Directory.CreateDirectory(VarsayilanKlasor);
+                    hedefKlasor = VarsayilanKlasor;
+                    hedefExe = Path.Combine(VarsayilanKlasor, "Caltenor.exe");
                     try { File.Copy(exe, hedefExe, true); }
                     catch (IOException) { if (!File.Exists(hedefExe)) throw; }
                 }
@@ -70,7 +69,7 @@ namespace Caltenor
                     Directory.CreateDirectory(hedefKlasor);
                     hedefExe = Path.Combine(hedefKlasor, "Caltenor.exe");
                     File.Copy(exe, hedefExe, true);
-                    Gunluk.Yaz(hedef + " olmadi (" + e2.Message + "), " + hedefKlasor + " kullanildi");
+                    Gunluk.Yaz(VarsayilanKlasor + " olmadi (" + e2.Message + "), " + hedefKlasor + " kullanildi");
                 }
 
                 KisayolYap(hedefExe, hedefKlasor);
