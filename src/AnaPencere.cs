@@ -17,8 +17,7 @@ namespace Caltenor
     sealed class AnaPencere : Form
     {
         const int Gen = 839, Yuk = 571;
-        const int HaberX = 440, HaberY = 168, HaberG = HaberGenisligi, HaberYuk = 232;
-        const int HaberGenisligi = 385;
+        const int HaberX = 440, HaberY = 168, HaberG = 385, HaberYuk = 232;
         const int BarX = 178, BarG = 640;
 
         static readonly Color CAcik = Color.FromArgb(0xDB, 0xE6, 0xF5);
@@ -228,7 +227,7 @@ namespace Caltenor
         void HaberCiz(string metin)
         {
             // 28 pixels are kept free on the right so the text does not run under the scroll bar.
-            const int genislik = HaberGenisligi - 28;      // kaydirma cubugu icin pay
+            const int genislik = HaberG - 28;      // kaydirma cubugu icin pay
             using (Font bas = new Font("Segoe UI", 17, FontStyle.Bold, GraphicsUnit.Pixel))
             using (Font alt = new Font("Segoe UI", 13, FontStyle.Bold, GraphicsUnit.Pixel))
             using (Font govde = new Font("Segoe UI", 11, FontStyle.Regular, GraphicsUnit.Pixel))
